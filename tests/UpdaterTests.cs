@@ -52,6 +52,7 @@ namespace BatchToolUpdate.Tests
         public void UpToDate_ClosesByItself()
         {
             Package("1.0.0", "a.txt");
+            StartApi();
             Func<string[]> listing = () => Directory.GetFileSystemEntries(app, "*", SearchOption.AllDirectories).OrderBy(f => f).ToArray();
             string[] before = listing();
             Run("1", "1.0.0", restart);
@@ -65,6 +66,7 @@ namespace BatchToolUpdate.Tests
         public void UpdateByCopy_CopiesPackageAndRestarts()
         {
             Package("2.0.0", "a.txt", "sub/b.txt");
+            StartApi();
             Run("1", "1.0.0", restart);
             Assert.True(Until(() => File.Exists(Path.Combine(app, "sub/b.txt"))));
             Assert.NotEmpty(Xdotool("search --name \\.\\.\\.\\.\\.\\.$"));
@@ -80,6 +82,7 @@ namespace BatchToolUpdate.Tests
         public void UpdateByStartUpdateExe_RunsItInsteadOfCopying()
         {
             Package("2.0.0", "c.txt", "StartUpdate.exe");
+            StartApi();
             Run("1", "1.0.0", restart);
             Assert.True(Until(() => File.Exists(marker), true));
             Assert.True(updater.WaitForExit(30000));
@@ -92,7 +95,7 @@ namespace BatchToolUpdate.Tests
         {
             Directory.CreateDirectory(Path.Combine(dir, "packages/1"));
             File.WriteAllText(Path.Combine(dir, "packages/1/2.0.0.zip"), "不是压缩包");
-            Package(null);
+            StartApi();
             Run("1", "1.0.0", restart);
             Assert.True(Until(() => Xdotool("search --name ^OK$") != ""));
             Xdotool("key Return");
@@ -158,7 +161,7 @@ namespace BatchToolUpdate.Tests
         }
 
         /// <summary>
-        /// 把 files 打成 packages/1/version.zip（version 为 null 时只用已有的），再启动更新接口替身
+        /// 把 files 打成 packages/1/version.zip
         /// </summary>
         void Package(string version, params string[] files)
         {
@@ -176,11 +179,13 @@ namespace BatchToolUpdate.Tests
                     File.WriteAllText(path, file);
                 }
             }
-            if (version != null)
-            {
-                Directory.CreateDirectory(Path.Combine(dir, "packages/1"));
-                new FastZip().CreateZip(Path.Combine(dir, "packages/1", version + ".zip"), content, true, null);
-            }
+            Directory.CreateDirectory(Path.Combine(dir, "packages/1"));
+            new FastZip().CreateZip(Path.Combine(dir, "packages/1", version + ".zip"), content, true, null);
+        }
+
+        // 启动更新接口替身，等它开始监听
+        void StartApi()
+        {
             api = Mono(Path.Combine(Root, "stubs/BatchToolsAPI/bin/Debug/net48/BatchToolsAPI.exe"), port.ToString(), Path.Combine(dir, "packages"));
             api.StandardOutput.ReadLine();
         }
