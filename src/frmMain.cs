@@ -119,6 +119,9 @@ namespace BatchToolUpdate
                             if (!ZIP.unZipFile(filePath, tempPath, ""))
                             {
                                 MessageBox.Show("更新包解压出错");
+                                Directory.Delete(tempPath, true);
+                                File.Delete(filePath);
+                                this.Invoke(new MethodInvoker(() => this.Close()));
                                 return;
                             }
 
@@ -135,7 +138,10 @@ namespace BatchToolUpdate
                             }
                             else
                             {
-                                CopyDirectory(tempPath, Application.StartupPath, true);
+                                if (!CopyDirectory(tempPath, Application.StartupPath, true))
+                                {
+                                    throw new IOException("更新文件复制出错");
+                                }
                             }
 
                             //删除

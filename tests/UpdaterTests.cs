@@ -79,6 +79,18 @@ namespace BatchToolUpdate.Tests
         }
 
         [Fact]
+        public void UpdateByCopy_CopyFails_ShowsErrorAndDoesNotRestart()
+        {
+            Package("2.0.0", "sub/b.txt");
+            File.WriteAllText(Path.Combine(app, "sub"), "");
+            StartApi();
+            Run("1", "1.0.0", restart);
+            Assert.True(Until(() => updater.HasExited, true));
+            Thread.Sleep(3000);
+            Assert.False(File.Exists(marker));
+        }
+
+        [Fact]
         public void UpdateByStartUpdateExe_RunsItInsteadOfCopying()
         {
             Package("2.0.0", "c.txt", "StartUpdate.exe");
